@@ -26,5 +26,5 @@ public class DocumentExtension: WebSocketBehavior
 
     protected override void OnOpen() { }
     protected override void OnClose(CloseEventArgs e) { }
-    protected override void OnError(ErrorEventArgs e) { }
+    protected override void OnError(WebSocketSharp.ErrorEventArgs e) { }
 }

@@ -1,0 +1,161 @@
+// Stand-in for the host's shared helpers: collections, string and URL helpers, and the application log.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+
+namespace Finkit.ManicTime.Shared
+{
+    /// <summary>A dictionary that is not changed after it is made.</summary>
+    public class ReadOnlyDictionary<TKey, TValue>
+    {
+        public static readonly ReadOnlyDictionary<TKey, TValue> Empty = new ReadOnlyDictionary<TKey, TValue>(new Dictionary<TKey, TValue>());
+
+        private readonly Dictionary<TKey, TValue> items;
+
+        public ReadOnlyDictionary(Dictionary<TKey, TValue> items)
+        {
+            this.items = items;
+        }
+
+        public TValue GetValueOrDefault(TKey key)
+        {
+            return items.TryGetValue(key, out var value) ? value : default;
+        }
+    }
+
+    /// <summary>
+    /// Keeps at most maxItemCount values (the least recently used go first) and each for at most maxAge
+    /// from when it was set, or from when it was last read with refreshOnRead. Null limits are no limits.
+    /// </summary>
+    public class LruCache<TKey, TValue>
+    {
+        private readonly int? maxItemCount;
+        private readonly TimeSpan? maxAge;
+        private readonly Action<TKey, TValue> onRemoved;
+        private readonly Func<DateTime> getNow;
+        private readonly bool refreshOnRead;
+        private readonly Dictionary<TKey, LinkedListNode<(TKey Key, TValue Value, DateTime Time)>> items;
+        private readonly LinkedList<(TKey Key, TValue Value, DateTime Time)> order = new LinkedList<(TKey Key, TValue Value, DateTime Time)>();
+
+        public LruCache(int? maxItemCount, TimeSpan? maxAge, IEqualityComparer<TKey> comparer = null,
+            Action<TKey, TValue> onRemoved = null, Func<DateTime> getNow = null, bool refreshOnRead = false)
+        {
+            this.maxItemCount = maxItemCount;
+            this.maxAge = maxAge;
+            this.onRemoved = onRemoved;
+            this.getNow = getNow ?? (() => DateTime.UtcNow);
+            this.refreshOnRead = refreshOnRead;
+            items = new Dictionary<TKey, LinkedListNode<(TKey Key, TValue Value, DateTime Time)>>(comparer);
+        }
+
+        public TValue this[TKey key]
+        {
+            set
+            {
+                lock (order)
+                {
+                    if (items.TryGetValue(key, out var node))
+                        Remove(node, false);
+                    items[key] = order.AddFirst((key, value, getNow()));
+                    while (maxItemCount.HasValue && order.Count > maxItemCount.Value)
+                        Remove(order.Last, true);
+                }
+            }
+        }
+
+        /// <summary>The value kept for the key, or the default when none is kept (or the key is null).</summary>
+        public TValue GetValueOrDefault(TKey key)
+        {
+            if (key is null)
+                return default;
+
+            lock (order)
+            {
+                if (!items.TryGetValue(key, out var node))
+                    return default;
+
+                var now = getNow();
+                if (maxAge.HasValue && now - node.Value.Time > maxAge.Value)
+                {
+                    Remove(node, true);
+                    return default;
+                }
+
+                order.Remove(node);
+                order.AddFirst(node);
+                if (refreshOnRead)
+                    node.Value = (node.Value.Key, node.Value.Value, now);
+
+                return node.Value.Value;
+            }
+        }
+
+        private void Remove(LinkedListNode<(TKey Key, TValue Value, DateTime Time)> node, bool notify)
+        {
+            order.Remove(node);
+            items.Remove(node.Value.Key);
+            if (notify)
+                onRemoved?.Invoke(node.Value.Key, node.Value.Value);
+        }
+    }
+}
+
+namespace Finkit.ManicTime.Shared.Helpers
+{
+    public static class StringExtensions
+    {
+        public static bool IsAnyOfIgnoringCase(this string value, params string[] candidates)
+        {
+            return candidates.Any(c => string.Equals(value, c, StringComparison.OrdinalIgnoreCase));
+        }
+    }
+
+    public static class EnumerableExtensions
+    {
+        public static ReadOnlyDictionary<TKey, TValue> ToReadOnlyDictionary<T, TKey, TValue>(this IEnumerable<T> items,
+            Func<T, TKey> keySelector, Func<T, TValue> valueSelector)
+        {
+            return new ReadOnlyDictionary<TKey, TValue>(items.ToDictionary(keySelector, valueSelector));
+        }
+    }
+
+    public static class UrlHelper
+    {
+        private static readonly Regex UrlRegex = new Regex(@"\b(?:[a-z][a-z0-9+.-]*://|www\.)\S+", RegexOptions.IgnoreCase);
+
+        /// <summary>The first absolute URL in the text (one starting with "www." is taken as http), or null.</summary>
+        public static Uri ExtractUrl(string text)
+        {
+            if (string.IsNullOrEmpty(text))
+                return null;
+
+            var match = UrlRegex.Match(text);
+            if (!match.Success)
+                return null;
+
+            var value = match.Value.StartsWith("www.", StringComparison.OrdinalIgnoreCase) ? "http://" + match.Value : match.Value;
+            return Uri.TryCreate(value, UriKind.Absolute, out var url) ? url : null;
+        }
+    }
+}
+
+namespace Finkit.ManicTime.Shared.Logging
+{
+    /// <summary>Writes the host's log lines to standard error.</summary>
+    public static class ApplicationLog
+    {
+        public static void WriteError(Exception exception) => Write("ERROR", exception.ToString());
+
+        public static void WriteError(string message, params object[] args) => Write("ERROR", Format(message, args));
+
+        public static void WriteInfo(string message, params object[] args) => Write("INFO", Format(message, args));
+
+        public static void WriteDebug(Exception exception) => Write("DEBUG", exception.Message);
+
+        private static string Format(string message, object[] args) =>
+            args.Length == 0 ? message : message + " " + string.Join(", ", args);
+
+        private static void Write(string level, string text) => Console.Error.WriteLine($"[{level}] {text}");
+    }
+}

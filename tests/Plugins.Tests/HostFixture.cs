@@ -1,0 +1,35 @@
+using PluginHost;
+using Xunit;
+
+namespace Plugins.Tests;
+
+/// <summary>
+/// Composes the plug-ins once for the whole run, as the example does (the Socket plug-in starts its
+/// server on a fixed port), with the data folder in a new temporary folder.
+/// </summary>
+public class HostFixture
+{
+    public string DataDir { get; } = Directory.CreateTempSubdirectory("plugins-tests").FullName;
+
+    public Host Host { get; }
+
+    public HostFixture()
+    {
+        var settingsPath = Path.Combine(DataDir, "host.json");
+        File.WriteAllText(settingsPath, $$"""{ "DataDir": "{{DataDir.Replace("\\", "\\\\")}}" }""");
+        Host = Host.Compose(settingsPath);
+    }
+
+    public string Run(string command)
+    {
+        var output = new StringWriter();
+        Host.Run(command, output);
+        return output.ToString().TrimEnd();
+    }
+}
+
+[CollectionDefinition(Name)]
+public class HostCollection : ICollectionFixture<HostFixture>
+{
+    public const string Name = "host";
+}
