@@ -1,6 +1,7 @@
 #nullable enable
 
 using Finkit.ManicTime.Common.Win32.COM;
+using Finkit.ManicTime.Shared.Logging;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
 using System;
@@ -22,6 +23,28 @@ public class InventorRetriever : DocumentRetreiverBase
       // the name of the program, refer to Application Usage in manictime for the proper name.
       return string.Equals(application.ProcessName,
          "Inventor", StringComparison.OrdinalIgnoreCase);
+   }
+
+   protected override DocumentInfo? GetDocumentInfo(ApplicationInfo application)
+   {
+      var windowTitle = application.WindowTitle ?? string.Empty;
+
+      try
+      {
+         var documentInfo = GetActiveDocument();
+         _nameToInfo[windowTitle] = documentInfo!;
+         return documentInfo;
+      }
+      catch (COMException e) when ((uint)e.ErrorCode == RpcErrorCode)
+      {
+         // Inventor is busy and asks to be called later: answer with what was found for this window.
+         return _nameToInfo.GetValueOrDefault(windowTitle);
+      }
+      catch (Exception e)
+      {
+         ApplicationLog.WriteError(e);
+         return null;
+      }
    }
 
    private DocumentInfo? GetActiveDocument()

@@ -159,3 +159,54 @@ namespace Finkit.ManicTime.Shared.Logging
         private static void Write(string level, string text) => Console.Error.WriteLine($"[{level}] {text}");
     }
 }
+
+namespace Finkit.ManicTime.Common.Win32.COM
+{
+    using System.Dynamic;
+    using System.Reflection;
+    using System.Runtime.InteropServices;
+
+    public static class MarshalEx
+    {
+        private const int MK_E_UNAVAILABLE = unchecked((int)0x800401E3);
+
+        /// <summary>
+        /// The running instance of the program registered under progId. No program registers one here, so
+        /// this throws what Windows gives when the program is not running.
+        /// </summary>
+        public static object GetActiveObject(string progId)
+        {
+            throw new COMException($"Operation unavailable: {progId} is not running.", MK_E_UNAVAILABLE);
+        }
+    }
+
+    /// <summary>Late-bound member access through reflection, as on a COM object.</summary>
+    public static class ReflectionDynamicWrapperExtension
+    {
+        public static dynamic Dyn(this object target) => new ReflectionDynamicWrapper(target);
+
+        public static dynamic AsDynamic(this object target) => new ReflectionDynamicWrapper(target);
+
+        private class ReflectionDynamicWrapper : DynamicObject
+        {
+            private readonly object target;
+
+            public ReflectionDynamicWrapper(object target)
+            {
+                this.target = target;
+            }
+
+            public override bool TryGetMember(GetMemberBinder binder, out object result)
+            {
+                result = target.GetType().InvokeMember(binder.Name, BindingFlags.GetProperty | BindingFlags.GetField, null, target, null);
+                return true;
+            }
+
+            public override bool TryInvokeMember(InvokeMemberBinder binder, object[] args, out object result)
+            {
+                result = target.GetType().InvokeMember(binder.Name, BindingFlags.InvokeMethod, null, target, args);
+                return true;
+            }
+        }
+    }
+}

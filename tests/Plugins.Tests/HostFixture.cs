@@ -26,6 +26,22 @@ public class HostFixture
         Host.Run(command, output);
         return output.ToString().TrimEnd();
     }
+
+    /// <summary>Runs the command and gives its answer and what the plug-ins logged meanwhile.</summary>
+    public (string Output, string Log) RunLogged(string command)
+    {
+        var log = new StringWriter();
+        var error = Console.Error;
+        Console.SetError(log);
+        try
+        {
+            return (Run(command), log.ToString());
+        }
+        finally
+        {
+            Console.SetError(error);
+        }
+    }
 }
 
 [CollectionDefinition(Name)]
