@@ -1,4 +1,5 @@
 using System.Reflection;
+using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
@@ -13,6 +14,9 @@ namespace PluginHost;
 public class Host
 {
     private readonly IServiceProvider services;
+
+    /// <summary>The host's container: the plug-ins' services and the host's own.</summary>
+    public IServiceProvider Services => services;
     private readonly List<(string Plugin, object Service)> registered = new();
 
     private Host(IServiceProvider services)
@@ -23,12 +27,14 @@ public class Host
     /// <summary>
     /// Finds the plug-in assemblies beside this program, runs their service configurators, registers the
     /// host's services, builds the container and creates each plug-in's [Plugin] class.
-    /// Settings (a JSON object): DataDir, the folder of the plug-ins' data (default: "data").
+    /// The host settings (a JSON object) are handed to the plug-ins as they are; DataDir, the folder of
+    /// the plug-ins' data, defaults to "data".
     /// </summary>
     public static Host Compose(string settingsPath = null)
     {
         var settings = settingsPath is null ? new JObject() : JObject.Parse(File.ReadAllText(settingsPath));
         var dataDir = Path.GetFullPath((string)settings["DataDir"] ?? "data");
+        settings["DataDir"] = dataDir;
 
         var plugins = Directory.GetFiles(AppContext.BaseDirectory, "*.dll")
             .Where(f => Path.GetFileName(f).StartsWith("Plugins.") || Path.GetFileName(f).StartsWith("ClientPlugins."))
@@ -52,6 +58,8 @@ public class Host
             }
         }
 
+        collection.AddSingleton(new GlobalAppSettings(settings.Properties().ToDictionary(p => p.Name, p => p.Value.ToObject<object>())));
+
         var host = new Host(collection.BuildServiceProvider());
         foreach (var serviceType in new[] { typeof(IDocumentRetreiver), typeof(IApplicationStatusProvider) })
         {
@@ -63,11 +71,11 @@ public class Host
         {
             foreach (var type in plugin.Assembly.GetTypes().Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
             {
-                var factories = type.GetConstructors().First().GetParameters()
-                    .Where(p => p.ParameterType.IsGenericType && p.ParameterType.GetGenericTypeDefinition() == typeof(Func<>))
-                    .Select(p => typeof(Host).GetMethod(nameof(Factory), BindingFlags.NonPublic | BindingFlags.Static)!
-                        .MakeGenericMethod(p.ParameterType.GetGenericArguments()[0]).Invoke(null, new object[] { host.services }));
-                ActivatorUtilities.CreateInstance(host.services, type, factories.Append(plugin.Context).ToArray());
+                var given = type.GetConstructors().First().GetParameters().Select(p => p.ParameterType)
+                    .Where(t => t == typeof(PluginContext) || t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Func<>))
+                    .Select(t => t == typeof(PluginContext) ? plugin.Context : typeof(Host).GetMethod(nameof(Factory), BindingFlags.NonPublic | BindingFlags.Static)!
+                        .MakeGenericMethod(t.GetGenericArguments()[0]).Invoke(null, new object[] { host.services }));
+                ActivatorUtilities.CreateInstance(host.services, type, given.ToArray());
             }
         }
 

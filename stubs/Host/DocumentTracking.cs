@@ -62,6 +62,32 @@ namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
         ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking.ApplicationStatus? GetApplicationStatus(ActiveProcess process, nint windowHandle);
     }
 
+    /// <summary>A document kept for the window it was found in.</summary>
+    public class DocumentCache
+    {
+        /// <summary>How long a kept document stands in for asking again: about one poll of the host.</summary>
+        private static readonly TimeSpan MaxAge = TimeSpan.FromSeconds(2);
+
+        private readonly ApplicationInfo application;
+        private readonly DateTime created = DateTime.UtcNow;
+
+        public DocumentCache(ApplicationInfo application, DocumentInfo document, DocumentCacheOption option)
+        {
+            this.application = application;
+            Document = document;
+        }
+
+        public DocumentInfo Document { get; }
+
+        public bool IsUpToDate() => DateTime.UtcNow - created <= MaxAge;
+
+        /// <summary>True for the same process and window title as the document was found in.</summary>
+        public bool IsMatch(ApplicationInfo other) =>
+            string.Equals(other.ProcessName, application.ProcessName, StringComparison.OrdinalIgnoreCase)
+            && other.ProcessId == application.ProcessId
+            && other.WindowTitle == application.WindowTitle;
+    }
+
     [AttributeUsage(AttributeTargets.Class)]
     public class DocumentRetreiverAttribute : Attribute
     {

@@ -120,6 +120,26 @@ namespace Finkit.ManicTime.Shared.Helpers
         }
     }
 
+    public static class IOHelper
+    {
+        /// <summary>Runs the action, trying again a few times while it fails with an IOException (a file in use).</summary>
+        public static void PerformIOActionWithRetry(Action action)
+        {
+            for (var attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    action();
+                    return;
+                }
+                catch (System.IO.IOException) when (attempt < 5)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+            }
+        }
+    }
+
     public static class UrlHelper
     {
         private static readonly Regex UrlRegex = new Regex(@"\b(?:[a-z][a-z0-9+.-]*://|www\.)\S+", RegexOptions.IgnoreCase);
@@ -140,6 +160,15 @@ namespace Finkit.ManicTime.Shared.Helpers
     }
 }
 
+namespace ManicTime.Api.Shared.Integration
+{
+    public static class TupleExtensions
+    {
+        /// <summary>True when every item of the tuple is null: a lookup that found nothing.</summary>
+        public static bool IsNull<T1, T2, T3>(this (T1, T2, T3) tuple) => tuple.Item1 is null && tuple.Item2 is null && tuple.Item3 is null;
+    }
+}
+
 namespace Finkit.ManicTime.Shared.Logging
 {
     /// <summary>Writes the host's log lines to standard error.</summary>
@@ -153,8 +182,13 @@ namespace Finkit.ManicTime.Shared.Logging
 
         public static void WriteDebug(Exception exception) => Write("DEBUG", exception.Message);
 
-        private static string Format(string message, object[] args) =>
-            args.Length == 0 ? message : message + " " + string.Join(", ", args);
+        /// <summary>Puts the arguments in the message's {Name} placeholders, in order; the rest follow it.</summary>
+        private static string Format(string message, object[] args)
+        {
+            var used = 0;
+            var text = Regex.Replace(message, @"\{\w+\}", m => used < args.Length ? args[used++]?.ToString() : m.Value);
+            return used < args.Length ? text + " " + string.Join(", ", args.Skip(used)) : text;
+        }
 
         private static void Write(string level, string text) => Console.Error.WriteLine($"[{level}] {text}");
     }

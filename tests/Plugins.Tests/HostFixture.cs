@@ -5,7 +5,7 @@ namespace Plugins.Tests;
 
 /// <summary>
 /// Composes the plug-ins once for the whole run, as the example does (the Socket plug-in starts its
-/// server on a fixed port), with the data folder in a new temporary folder.
+/// server on a fixed port), with the data folder and ApplicationData in a new temporary folder.
 /// </summary>
 public class HostFixture
 {
@@ -15,6 +15,8 @@ public class HostFixture
 
     public HostFixture()
     {
+        // ApplicationData (where the jump lists are read) is under XDG_CONFIG_HOME on Linux.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(DataDir, "config"));
         var settingsPath = Path.Combine(DataDir, "host.json");
         File.WriteAllText(settingsPath, $$"""{ "DataDir": "{{DataDir.Replace("\\", "\\\\")}}" }""");
         Host = Host.Compose(settingsPath);

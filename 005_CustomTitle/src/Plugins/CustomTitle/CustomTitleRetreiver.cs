@@ -211,7 +211,7 @@ namespace Plugins.CustomTitle
                             // retry check passes, which also increments that check's count. Before
                             // that, later calls recompute the result so a recent file can still be
                             // picked up.
-                            if (isRetryCountExceeded && (recentFilePath != null || _recentFileCache.CheckJumpListFileRetryExceeded(doIncrement: true)))
+                            if (isRetryCountExceeded && (recentFilePath != null || _recentFileCache.CheckJumpListFileRetryExceeded(incrementCounter: true)))
                             {
                                 _recentFileCache.Cache(application, result); // cache the result
                             }

@@ -1,4 +1,4 @@
-using ManicTime.Api.Shared.Model;
+using System.Diagnostics;
 using System.Text;
 using Finkit.ManicTime.Shared;
 using ManicTime.Api.Shared.Integration;
@@ -29,6 +29,31 @@ namespace Plugins.CustomTitle
             {
                 Init();
             }
+        }
+
+        /// <summary>
+        /// The path of the newest recent file whose name matches groupName, looked up in the jump list
+        /// last found for the process's main window first, then in every list. The lookup is past its
+        /// retries when it found nothing (the caller counts those tries) or a file used within
+        /// _minCacheTimeRange; an older file may still give way to the one just opened, so that one is
+        /// looked up again.
+        /// </summary>
+        public (string? RecentFilePath, bool IsRetryCountExceeded) GetRecentFilePathDocument(string groupName, int processId)
+        {
+            var processMainWindowHandle = Process.GetProcessById(processId).MainWindowHandle.ToInt32();
+            var automaticDestination = ReadFromCacheOrNull(processMainWindowHandle);
+
+            var recentFileEntry = automaticDestination != null
+                ? ReadRecentFileEntry(automaticDestination, groupName)
+                : ReadRecentFileEntry(groupName);
+            if (recentFileEntry.IsNull())
+            {
+                return (null, true);
+            }
+
+            _recentFilesCache[processMainWindowHandle] = recentFileEntry.RecentFilesItem;
+
+            return (recentFileEntry.CustomDestination, recentFileEntry.ModTime > DateTimeOffset.Now.Subtract(_minCacheTimeRange));
         }
 
         private (string RecentFilesItem, string CustomDestination, DateTimeOffset? ModTime) ReadRecentFileEntry(string titleContains)
