@@ -45,22 +45,31 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             {
                 var resultDict = new Dictionary<Timeline, DayViewLoadResult>();
 
-                foreach (var timelinesWithTimestamp in timelinesWithTimestamps)
+                try
                 {
-                    var timeline = timelinesWithTimestamp.Key;
-                    // Settings are built per timeline, so each timeline can point at its own
-                    // mailbox settings.
-                    Settings settings = new Settings(timeline);
-                    // Both range ends pass through UtcToTimelineDate even though they are named
-                    // local times. An empty query applies no text filter. ToArray fetches
-                    // everything here, off the caller's thread.
-                    var activities = _office365CalenderService.Office365CalendarEnumerate(timeline, DateTimeUtil.UtcToTimelineDate(fromLocalTime), DateTimeUtil.UtcToTimelineDate(toLocalTime), "", settings, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), _globalAppSettings).ToArray();
-                    // No folders and a null third argument are passed for every timeline.
-                    resultDict[timeline] = new DayViewLoadResult(activities, new Folder[0], null);
+                    foreach (var timelinesWithTimestamp in timelinesWithTimestamps)
+                    {
+                        var timeline = timelinesWithTimestamp.Key;
+                        // Settings are built per timeline, so each timeline can point at its own
+                        // mailbox settings.
+                        Settings settings = new Settings(timeline);
+                        // Both range ends pass through UtcToTimelineDate even though they are named
+                        // local times. An empty query applies no text filter. ToArray fetches
+                        // everything here, off the caller's thread.
+                        var activities = _office365CalenderService.Office365CalendarEnumerate(timeline, DateTimeUtil.UtcToTimelineDate(fromLocalTime), DateTimeUtil.UtcToTimelineDate(toLocalTime), "", settings, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), _globalAppSettings).ToArray();
+                        // No folders and a null third argument are passed for every timeline.
+                        resultDict[timeline] = new DayViewLoadResult(activities, new Folder[0], null);
+                    }
+                }
+                catch (Exception e)
+                {
+                    // A failure is reported for every timeline with no result, as the other
+                    // calendar loaders report theirs.
+                    onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(t => t, t => (DayViewLoadResult)null), e);
+                    return;
                 }
 
-                // The error argument is always null here; an exception thrown above skips this
-                // call, so the callback never runs.
+                // Every timeline loaded, so the error argument is null.
                 onLoadComplete(resultDict, null);
             });
         }

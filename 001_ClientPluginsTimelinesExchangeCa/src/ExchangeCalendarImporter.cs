@@ -5,7 +5,6 @@ using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Helpers;
-using Finkit.ManicTime.Shared.SerializationBinding;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {

@@ -1,11 +1,17 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
 using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Json;
 using Finkit.ManicTime.Shared.Helpers;
 using Newtonsoft.Json;
@@ -40,7 +46,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 client.DefaultRequestHeaders.Add("client-request-id", Guid.NewGuid().ToString());
                 // The range is sent without an offset or zone suffix, so from and to are passed as
                 // written, whatever their DateTime kind.
-                var response = await client.GetAsync($"https://graph.microsoft.com/v1.0/me/calendarview?startDateTime={@from:yyyy-MM-ddTHH:mm:ss}&endDateTime={to:yyyy-MM-ddTHH:mm:ss}").ConfigureAwait(false);
+                var response = await client.GetAsync($"{AppSettings.Default.GraphAddress}v1.0/me/calendarview?startDateTime={@from:yyyy-MM-ddTHH:mm:ss}&endDateTime={to:yyyy-MM-ddTHH:mm:ss}").ConfigureAwait(false);
                 responseBody = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 if (!response.IsSuccessStatusCode)
                     throw new Exception($"Calendar request failed ({response.StatusCode}): {responseBody}");
@@ -51,6 +57,31 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // throws.
             var value = json["value"].ToString();
             return JsonConvert.DeserializeObject<Office365CalendarItem[]>(value, JsonSettings.Default)!;
+        }
+
+        /// <summary>
+        /// The timeline's activities from timeline date startDate to endDate, read a day at a time
+        /// with the timeline's stored token (or stored user name and password).
+        /// </summary>
+        public IEnumerable<Activity> Office365CalendarEnumerate(Timeline timeline, int startDate, int endDate, string query, Settings settings,
+            Func<Group> getNewGroup, Func<Activity> getNewActivity, GlobalAppSettings globalAppSettings)
+        {
+            var exchangeCalendarTimeline = (ExchangeCalendarTimeline)timeline;
+            if (exchangeCalendarTimeline.AccessToken != null)
+                _globCredentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
+
+            var dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
+            var activities = new List<Activity>();
+            // One call a day: the importer's all-day rule, and its all-day activities that span the
+            // window, assume a window of one day. A stored password is used as it is stored.
+            for (var date = startDate; date <= endDate; date++)
+                activities.AddRange(ExchangeCalendarImporter.GetEvents(exchangeCalendarTimeline, getNewGroup, getNewActivity,
+                    WindowsDayStartShiftHelper.AsStartDateTime(date, dayStartShift), WindowsDayStartShiftHelper.AsStartDateTime(date + 1, dayStartShift),
+                    this, password => password, dayStartShift));
+
+            return string.IsNullOrEmpty(query)
+                ? activities
+                : activities.Where(a => a.DisplayName.Contains(query, StringComparison.CurrentCultureIgnoreCase));
         }
 
         private async Task EnsureToken(ExchangeCalendarTimeline timeline)

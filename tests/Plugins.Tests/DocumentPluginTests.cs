@@ -7,15 +7,21 @@ namespace Plugins.Tests;
 [Collection(HostCollection.Name)]
 public class DocumentPluginTests(HostFixture host)
 {
-    /// <summary>Sends the message as a browser does, and keeps the connection open until the command gives the answer expected.</summary>
+    /// <summary>
+    /// Sends the message as a browser does, on a new connection each second until the command gives the
+    /// answer expected: on .NET the WebSocket library drops the connection when a message arrives before
+    /// it has opened it.
+    /// </summary>
     private async Task<string> SendBrowserMessage(string json, string command, string expected)
     {
-        using var socket = new ClientWebSocket();
-        await socket.ConnectAsync(new Uri("ws://127.0.0.1:19211/"), CancellationToken.None);
-        await socket.SendAsync(Encoding.UTF8.GetBytes(json), WebSocketMessageType.Text, true, CancellationToken.None);
-        for (var i = 0; i < 50 && host.Run(command) != expected; i++)
-            await Task.Delay(100);
-        await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
+        for (var attempt = 0; attempt < 5 && host.Run(command) != expected; attempt++)
+        {
+            using var socket = new ClientWebSocket();
+            await socket.ConnectAsync(new Uri("ws://127.0.0.1:19211/"), CancellationToken.None);
+            await socket.SendAsync(Encoding.UTF8.GetBytes(json), WebSocketMessageType.Text, true, CancellationToken.None);
+            for (var i = 0; i < 10 && host.Run(command) != expected; i++)
+                await Task.Delay(100);
+        }
         return host.Run(command);
     }
 

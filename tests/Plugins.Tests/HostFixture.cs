@@ -5,7 +5,8 @@ namespace Plugins.Tests;
 
 /// <summary>
 /// Composes the plug-ins once for the whole run, as the example does (the Socket plug-in starts its
-/// server on a fixed port), with the data folder and ApplicationData in a new temporary folder.
+/// server on a fixed port), with the data folder and ApplicationData in a new temporary folder, and the
+/// stand-in calendar server started on a free port with the data of CalendarData.
 /// </summary>
 public class HostFixture
 {
@@ -17,9 +18,25 @@ public class HostFixture
     {
         // ApplicationData (where the jump lists are read) is under XDG_CONFIG_HOME on Linux.
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(DataDir, "config"));
+        var calendarData = Path.Combine(DataDir, "calendar.json");
+        File.WriteAllText(calendarData, CalendarData.Json);
+        var server = CalendarServer.Server.Create(calendarData, "https://127.0.0.1:0");
+        server.StartAsync().Wait();
+        var serverAddress = server.Urls.First() + "/";
+        Environment.SetEnvironmentVariable("EXCHANGE_GRAPH_ADDRESS", serverAddress);
+        Environment.SetEnvironmentVariable("EXCHANGE_EWS_ADDRESS", serverAddress + "EWS/Exchange.asmx");
+
         var settingsPath = Path.Combine(DataDir, "host.json");
         File.WriteAllText(settingsPath, $$"""{ "DataDir": "{{DataDir.Replace("\\", "\\\\")}}" }""");
         Host = Host.Compose(settingsPath);
+    }
+
+    /// <summary>Writes a timeline file of these values and gives its path.</summary>
+    public string TimelineFile(string json)
+    {
+        var path = Path.Combine(DataDir, Guid.NewGuid() + ".json");
+        File.WriteAllText(path, json);
+        return path;
     }
 
     public string Run(string command)

@@ -1,4 +1,3 @@
-using ClientPlugins.Timelines.ExchangeCalendar.BasicApi;
 using Exchange365WS;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Common.Localization;
@@ -17,7 +16,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
         /// </summary>
         public static IEnumerable<CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
         {
-            Uri pairName = new Uri($"https://{WebTopics.CompanyName}.outlook.com/EWS/Exchange.asmx");
+            Uri pairName = new Uri(AppSettings.Default.EwsAddress);
             BasicHttpBinding serviceBinding = new BasicHttpBinding();
             serviceBinding.Security.Mode = BasicHttpSecurityMode.Transport;
             serviceBinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;

@@ -2,7 +2,6 @@ using System;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Shared.AppSettings;
-using Finkit.ManicTime.Client.Views.Dialogs;
 using System.Windows.Controls;
 using System.Threading.Tasks;
 using Finkit.ManicTime.Common;
@@ -12,11 +11,9 @@ using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Common.Localization;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Plugins;
-using Finkit.Globalization;
 using Finkit.ManicTime.Client.Main.Views;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.Logging;
-using ManicTime.Api.Models;
 using System.Windows.Threading;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
@@ -232,6 +229,38 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         private bool ValidateOnDispatcher()
         {
             return System.Windows.Application.Current.Dispatcher.Invoke(() => Validate());
+        }
+
+        /// <summary>
+        /// Saves the new or edited timeline with the title, the update interval, the colour and the
+        /// signed-in token; without a successful connection nothing is saved and the page stays open.
+        /// </summary>
+        private bool SaveTimeline()
+        {
+            if (!this.IsAuthSuccess)
+            {
+                return false;
+            }
+
+            ExchangeCalendarTimeline timeline = base.State.EditedTimeline == null
+                ? (ExchangeCalendarTimeline)this.timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, "")
+                : (ExchangeCalendarTimeline)base.State.EditedTimeline;
+            timeline.DisplayName = this.Title;
+            timeline.UpdateInterval = TimeSpan.FromSeconds(int.Parse(this.UpdateInterval));
+            timeline.Color = GetCurrentColor();
+            timeline.AccessToken = credentials.AccessToken;
+            timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(credentials.ValidUntilUtc);
+            timeline.SerializedTokenCache = credentials.SerializedTokenCache?.Select(b => (int)b).ToArray();
+            timeline.SerializedTokenCacheFormat = credentials.SerializedTokenCacheFormat;
+            if (base.State.EditedTimeline == null)
+            {
+                base.State.AddTimeline(timeline);
+            }
+            else
+            {
+                base.State.UpdateTimeline(timeline);
+            }
+            return true;
         }
 
         private bool Validate()
