@@ -4,7 +4,6 @@ using Google.Apis.Calendar.v3;
 using Google.Apis.Calendar.v3.Data;
 using Google.Apis.Services;
 using System;
-using Finkit.ManicTime.Client.Plugins.Timelines;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Plugins;

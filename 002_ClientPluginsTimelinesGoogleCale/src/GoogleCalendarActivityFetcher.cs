@@ -1,25 +1,25 @@
-using Oblatix.ManicTime.Client.Plugins;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Timeline = Oblatix.ManicTime.Plugins.Timelines.Timeline;
+using Timeline = Finkit.ManicTime.Plugins.Timelines.Timeline;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
 {
     public class GoogleCalendarActivityFetcher : IActivityFetcher
     {
-        private readonly Oblatix.ManicTime.Plugins.ITimelineEntityFactory _timelineEntityFactory;
+        private readonly Finkit.ManicTime.Plugins.ITimelineEntityFactory _timelineEntityFactory;
 
         private readonly GoogleCalendarImporter _googleCalendarImporter;
 
         private readonly GlobalAppSettings _globalAppSettings;
 
-        public GoogleCalendarActivityFetcher(Oblatix.ManicTime.Plugins.ITimelineEntityFactory timelineEntityFactory, GoogleCalendarImporter googleCalendarImporter, GlobalAppSettings globalAppSettings)
+        public GoogleCalendarActivityFetcher(Finkit.ManicTime.Plugins.ITimelineEntityFactory timelineEntityFactory, GoogleCalendarImporter googleCalendarImporter, GlobalAppSettings globalAppSettings)
         {
             _timelineEntityFactory = timelineEntityFactory;
             _googleCalendarImporter = googleCalendarImporter;
@@ -36,7 +36,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             {
                 // One day spans from its shifted start to the next date's shifted start, so with a
                 // shift of 4:00 it runs 04:00 to 04:00 the next day.
-                Activity[] events = _googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)timeline).TimelineKey, () => _timelineEntityFactory.Create<Oblatix.ManicTime.Plugins.Groups.Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), ((GoogleCalendarTimeline)timeline).CalendarsToShow, WindowsDayStartShiftHelper.AsStartDateTime(date, (TimeSpan)dayStartShift), WindowsDayStartShiftHelper.AsStartDateTime(date + 1, (TimeSpan)dayStartShift));
+                Activity[] events = _googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)timeline).TimelineKey, () => _timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Groups.Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), ((GoogleCalendarTimeline)timeline).CalendarsToShow, WindowsDayStartShiftHelper.AsStartDateTime(date, (TimeSpan)dayStartShift), WindowsDayStartShiftHelper.AsStartDateTime(date + 1, (TimeSpan)dayStartShift));
                 // Within a day, events are ordered by end time, latest first, to match the day
                 // order.
                 foreach (Activity item in events.OrderByDescending((Activity a) => a.EndTime))

@@ -1,7 +1,7 @@
-using Oblatix.ManicTime.Client.Views.DayView;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -35,7 +35,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                         {
                             // onLoadComplete fires once per timeline with a single-entry
                             // dictionary, not once for the whole set.
-                            onLoadComplete(new Timeline[1] { key }.ToDictionary((Timeline a) => a, (Timeline a) => new DayViewLoadResult(_googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)key).TimelineKey, () => _timelineEntityFactory.Create<Oblatix.ManicTime.Plugins.Groups.Group>(key), () => _timelineEntityFactory.Create<Oblatix.ManicTime.Plugins.Activities.Activity>(key), ((GoogleCalendarTimeline)key).CalendarsToShow, fromLocalTime, toLocalTime), new Oblatix.ManicTime.Plugins.Folders.Folder[0], null)), null);
+                            onLoadComplete(new Timeline[1] { key }.ToDictionary((Timeline a) => a, (Timeline a) => new DayViewLoadResult(_googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)key).TimelineKey, () => _timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Groups.Group>(key), () => _timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Activities.Activity>(key), ((GoogleCalendarTimeline)key).CalendarsToShow, fromLocalTime, toLocalTime), new Finkit.ManicTime.Plugins.Folders.Folder[0], null)), null);
                         }
                         catch (Exception obj)
                         {

@@ -1,3 +1,4 @@
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using ManicTime;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using Microsoft.Extensions.DependencyInjection;
@@ -21,5 +22,6 @@ public class GoogleCalendarPluginServiceConfigurator : IServiceConfigurator
 		services.AddSingleton<GoogleCalendarImporter>();
 		services.AddSingleton<GoogleCalendarActivityFetcher>();
 		services.AddSingleton<GoogleCalendarDayViewLoader>();
+		services.AddTransient<AddGoogleCalendarTimelineViewModel>();
 	}
 }

@@ -37,7 +37,7 @@ public class ExchangeCalendarTests(HostFixture host)
         }, Run($"dayview {Type} {host.TimelineFile(Token)} 2030-01-07 2030-01-07T23:59"));
 
         var refused = host.TimelineFile("""{ "AccessToken": "other-token", "ValidUntilUtc": "2099-01-01T00:00:00Z", "SerializedTokenCache": [] }""");
-        Assert.Equal(new[] { "error: Calendar request failed (Unauthorized):" }, Run($"dayview {Type} {refused} 2030-01-07 2030-01-07T23:59"));
+        Assert.Equal(new[] { "error: Calendar request failed (Unauthorized): " }, Run($"dayview {Type} {refused} 2030-01-07 2030-01-07T23:59"));
     }
 
     [Fact]

@@ -25,6 +25,8 @@ public class HostFixture
         var serverAddress = server.Urls.First() + "/";
         Environment.SetEnvironmentVariable("EXCHANGE_GRAPH_ADDRESS", serverAddress);
         Environment.SetEnvironmentVariable("EXCHANGE_EWS_ADDRESS", serverAddress + "EWS/Exchange.asmx");
+        Environment.SetEnvironmentVariable("GOOGLE_CALENDAR_ADDRESS", serverAddress + "calendar/v3/");
+        CalendarData.StoreGoogleTokens(Path.Combine(DataDir, "Plugins", "ClientPlugins.Timelines.GoogleCalendar"));
 
         var settingsPath = Path.Combine(DataDir, "host.json");
         File.WriteAllText(settingsPath, $$"""{ "DataDir": "{{DataDir.Replace("\\", "\\\\")}}" }""");
@@ -43,7 +45,7 @@ public class HostFixture
     {
         var output = new StringWriter();
         Host.Run(command, output);
-        return output.ToString().TrimEnd();
+        return output.ToString().TrimEnd('\r', '\n');
     }
 
     /// <summary>Runs the command and gives its answer and what the plug-ins logged meanwhile.</summary>

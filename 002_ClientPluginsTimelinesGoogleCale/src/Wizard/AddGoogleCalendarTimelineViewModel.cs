@@ -4,13 +4,13 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using Google.Apis.Auth.OAuth2;
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Client.Views;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Common.Core;
-using Oblatix.ManicTime.Common.Localization;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Helpers;
 
 namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 {
@@ -250,8 +250,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             {
                 // TimelineKey is set to _userName so later fetches look up the same credential
                 // used at sign-in.
-                gTimeline = (GoogleCalendarTimeline)_timelineFactory.Create("GoogleCalendar", "");
-                gTimeline.SourceTypeName = "GoogleCalendar";
+                gTimeline = (GoogleCalendarTimeline)_timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, "");
+                gTimeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
                 gTimeline.SourceAddress = "";
                 gTimeline.TimelineKey = _userName;
             }
