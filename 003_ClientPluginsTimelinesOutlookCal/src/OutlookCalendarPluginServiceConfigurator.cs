@@ -11,6 +11,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             // per-timeline state.
             services.AddSingleton<OutlookCalendarDayViewLoader>();
             services.AddSingleton<OutlookCalendarActivityFetcher>();
+            // Transient, so each add or edit of a timeline gets a fresh wizard page.
+            services.AddTransient<Wizard.AddOutlookCalendarSourceTimelineViewModel>();
         }
     }
 }
