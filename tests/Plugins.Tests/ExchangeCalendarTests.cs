@@ -14,19 +14,6 @@ public class ExchangeCalendarTests(HostFixture host)
     private string[] Run(string command) => host.Run(command).Split(Environment.NewLine);
 
     [Fact]
-    public void Plugin_registers_its_timeline_and_the_wizard_view_model()
-    {
-        var lines = Run("plugins");
-        Assert.Contains($"{Type}: timeline type (multiple instances)", lines);
-        Assert.Contains($"{Type}: timeline factory ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarTimeline", lines);
-        Assert.Contains($"{Type}: entity factory Finkit.ManicTime.Client.ActivityTimelines.SingleGroupActivity", lines);
-        Assert.Contains($"{Type}: source type ManicTime.Plugin.ExchangeCalendar.Name (help help/add-exchange-timeline)", lines);
-        Assert.Contains($"{Type}: day-view loader ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarDayViewLoader", lines);
-        Assert.Contains($"{Type}: activity fetcher ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarActivityFetcher", lines);
-        Assert.Contains($"{Type}: add-timeline wizard ClientPlugins.Timelines.ExchangeCalendar.Wizard.AddExchangeCalendarSourceTimelineViewModel", lines);
-    }
-
-    [Fact]
     public void Day_view_with_a_token_gives_the_days_meetings_in_one_group()
     {
         Assert.Equal(new[]

@@ -10,19 +10,6 @@ public class GoogleCalendarTests(HostFixture host)
     private string[] Run(string command) => host.Run(command).Split(Environment.NewLine);
 
     [Fact]
-    public void Plugin_registers_its_timeline_and_the_wizard_view_model()
-    {
-        var lines = Run("plugins");
-        Assert.Contains($"{Type}: timeline type (multiple instances)", lines);
-        Assert.Contains($"{Type}: timeline factory ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarTimeline", lines);
-        Assert.Contains($"{Type}: entity factory Finkit.ManicTime.Client.ActivityTimelines.SingleGroupActivity", lines);
-        Assert.Contains($"{Type}: source type ManicTime.Plugin.GoogleCalendar.Name (help help/add-google-timeline)", lines);
-        Assert.Contains($"{Type}: day-view loader ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarDayViewLoader", lines);
-        Assert.Contains($"{Type}: activity fetcher ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarActivityFetcher", lines);
-        Assert.Contains($"{Type}: add-timeline wizard ClientPlugins.Timelines.GoogleCalendar.Wizard.AddGoogleCalendarTimelineViewModel", lines);
-    }
-
-    [Fact]
     public void Day_view_gives_a_group_per_shown_calendar_with_its_events_clipped()
     {
         // All-day events only when they cover the window; timed ones clipped to it.

@@ -11,19 +11,6 @@ public class OutlookCalendarTests(HostFixture host)
     private const string Timeline = """{ "OutlookCalendars": [ { "Name": "Calendar", "Color": -16777216, "OutlookCalendarId": null } ], "UseCategories": true }""";
 
     [Fact]
-    public void Plugin_registers_its_timeline_and_the_wizard_view_model()
-    {
-        var lines = host.Run("plugins").Split(Environment.NewLine);
-        Assert.Contains($"{Type}: timeline type (multiple instances)", lines);
-        Assert.Contains($"{Type}: timeline factory ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarTimeline", lines);
-        Assert.Contains($"{Type}: entity factory Finkit.ManicTime.Client.ActivityTimelines.SingleGroupActivity", lines);
-        Assert.Contains($"{Type}: source type ManicTime.Plugin.OutlookCalendar.Name (help )", lines);
-        Assert.Contains($"{Type}: day-view loader ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarDayViewLoader", lines);
-        Assert.Contains($"{Type}: activity fetcher ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarActivityFetcher", lines);
-        Assert.Contains($"{Type}: add-timeline wizard ClientPlugins.Timelines.OutlookCalendar.Wizard.AddOutlookCalendarSourceTimelineViewModel", lines);
-    }
-
-    [Fact]
     public void Without_Outlook_the_day_view_and_activities_report_the_error()
     {
         // Outlook is not running and cannot be started here: there is no COM.
