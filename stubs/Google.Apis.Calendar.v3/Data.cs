@@ -18,9 +18,6 @@ namespace Google.Apis.Calendar.v3.Data
         /// <summary>"#rrggbb".</summary>
         [JsonProperty("background")]
         public string Background { get; set; }
-
-        [JsonProperty("foreground")]
-        public string Foreground { get; set; }
     }
 
     public class CalendarList

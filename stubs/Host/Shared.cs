@@ -235,12 +235,6 @@ namespace Finkit.ManicTime.Common.Win32.COM
                 result = target.GetType().InvokeMember(binder.Name, BindingFlags.GetProperty | BindingFlags.GetField, null, target, null);
                 return true;
             }
-
-            public override bool TryInvokeMember(InvokeMemberBinder binder, object[] args, out object result)
-            {
-                result = target.GetType().InvokeMember(binder.Name, BindingFlags.InvokeMethod, null, target, args);
-                return true;
-            }
         }
     }
 }

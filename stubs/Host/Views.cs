@@ -72,8 +72,6 @@ namespace Finkit.ManicTime.Client.Views
 
         public abstract WizardModel<TState> GetNextPage();
 
-        public void Cancel() => OnCancel();
-
         protected virtual void OnCancel() => OnCloseRequested(MessageButtons.Cancel);
 
         protected void OnCloseRequested(MessageButtons result) => CloseRequested?.Invoke(result);
