@@ -116,8 +116,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         }
 
         /// <summary>
-        /// Converts credential-based items; unlike the token path, this one has no overlap filter
-        /// for timed events and relies on the clipping below.
+        /// Converts credential-based items, keeping only timed events that overlap the window, as
+        /// the token path does.
         /// </summary>
         private static Activity[] PerformConversionToEvents(Func<Activity> getNewActivity, Func<Group> getNewGroup, 
             CalendarItemType[] events, DateTime from, DateTime to, TimeSpan dayStartShift)
@@ -140,6 +140,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     {
                         continue;
                     }
+                }
+                else if (exchangeCalendarDayItem.Start.ToLocalTime() > to || exchangeCalendarDayItem.End.ToLocalTime() < from)
+                {
+                    continue;
                 }
 
                 var activity = getNewActivity();

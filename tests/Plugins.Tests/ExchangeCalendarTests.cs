@@ -70,14 +70,13 @@ public class ExchangeCalendarTests(HostFixture host)
     [Fact]
     public void Stored_user_name_and_password_read_the_mailbox_through_EWS()
     {
-        // The credential path wins over a token, and clips without an overlap filter.
+        // The credential path wins over a token, and keeps only what overlaps the window.
         var both = host.TimelineFile(Password.TrimEnd('}') + ", " + Token.Replace("graph-token", "other-token").TrimStart('{'));
         Assert.Equal(new[]
         {
             "2030-01-07 00:00 - 2030-01-08 00:00 | Holiday |  #FF1E88E5 | Holiday | inactive",
             "2030-01-07 09:00 - 2030-01-07 09:15 | Standup @ Room 4 [Team, Daily] |  #FF1E88E5 | Standup",
-            "2030-01-07 23:30 - 2030-01-08 00:00 | Late review |  #FF1E88E5 | Late review",
-            "2030-01-08 10:00 - 2030-01-08 00:00 | Planning @ Room 1 |  #FF1E88E5 | Planning"
+            "2030-01-07 23:30 - 2030-01-08 00:00 | Late review |  #FF1E88E5 | Late review"
         }, Run($"dayview {Type} {both} 2030-01-07 2030-01-07T23:59"));
 
         Assert.Equal(new[] { "2030-01-08 10:00 - 2030-01-08 11:00 | Planning @ Room 1 |  #FF1E88E5 | Planning" },
