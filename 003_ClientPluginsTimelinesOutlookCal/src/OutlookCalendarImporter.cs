@@ -143,8 +143,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     dynamic restrictedItems = getProperty(calItemsFiltered, "Restrict", BindingFlags.InvokeMethod, listFilter);
                     dynamic currAppt = getProperty(restrictedItems, "GetFirst", BindingFlags.InvokeMethod, null);
 
-                    // Items are walked with GetFirst and FindNext on the restricted collection.
-                    // The loop stops when FindNext returns null.
+                    // Items are walked with GetFirst and GetNext on the restricted collection.
+                    // The loop stops when GetNext returns null.
                     while (currAppt != null)
                     {
                         DateTime apptStart = (DateTime)getProperty(currAppt, "Start", BindingFlags.GetProperty);
@@ -221,9 +221,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         // Each item is released before the next one is fetched, so item references
                         // do not build up over a long range.
                         System.Runtime.InteropServices.Marshal.ReleaseComObject(currAppt);
-                        currAppt = getProperty(restrictedItems, "FindNext", BindingFlags.InvokeMethod, null);
+                        currAppt = getProperty(restrictedItems, "GetNext", BindingFlags.InvokeMethod, null);
                     }
 
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(restrictedItems);
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(calItemsFiltered);
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(calItems);
                 }
