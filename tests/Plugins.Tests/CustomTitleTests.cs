@@ -57,14 +57,14 @@ public class CustomTitleTests(HostFixture host)
             WithLocalRules(
                 "#writer\t(.*) - Writer\t(.*)\n" +   // a comment is no rule
                 "writer (.*) - Writer\n" +           // no tab: no rule
-                "writer\t(.*) - Draft\t^(.*) - Draft$\t$1.doc\tGroup $1\n" +
+                "writer\t(.*) - Draft\t^(.*) - Draft$\tGroup $1\t$1.doc\n" +
                 "writer\t^(\\d+) - Writer\t\t\t\n" + // empty columns are not set
                 "writer\t(.*) - Writer\t(.*) - Writer\t$1-local\n", // local rules come before the common ones
                 () =>
                 {
                     Assert.Equal("document: Group plan | plan.doc | custom_rule", WaitFor("document WRITER 62 - plan - Draft", "document: Group plan | plan.doc | custom_rule"));
                     Assert.Equal("document: 42 | 42 | custom_rule", host.Run("document writer 62 - 42 - Writer"));
-                    Assert.Equal("document: notes | notes-local | custom_rule", host.Run("document writer 62 - notes - Writer"));
+                    Assert.Equal("document: notes-local | notes | custom_rule", host.Run("document writer 62 - notes - Writer"));
                     Assert.Equal("no document", host.Run("document writer 62 - notes"));
                 });
 

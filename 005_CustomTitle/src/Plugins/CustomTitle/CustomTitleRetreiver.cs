@@ -327,8 +327,8 @@ namespace Plugins.CustomTitle
                             ProcessName = line[0].Trim(),
                             TitleRegex = line[1].Trim(),
                             DocumentRegex = GetRuleArgument(line, 2),
-                            TitleReplacement = GetRuleArgument(line, 4),
-                            DocumentReplacement = GetRuleArgument(line, 3),
+                            TitleReplacement = GetRuleArgument(line, 3),
+                            DocumentReplacement = GetRuleArgument(line, 4),
                         };
 
                         return rule;

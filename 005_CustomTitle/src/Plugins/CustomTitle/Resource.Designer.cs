@@ -48,7 +48,7 @@ namespace Plugins.CustomTitle
         {
             get
             {
-                return Manager.GetString("Version", resourceCulture);
+                return Manager.GetString("DefaultText", resourceCulture);
             }
         }
     }
