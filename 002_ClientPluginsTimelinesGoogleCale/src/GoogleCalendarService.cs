@@ -95,7 +95,16 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 			// instead of returning the series once.
 			request.SingleEvents = true;
 			
-			return await request.ExecuteAsync();
+			var events = await request.ExecuteAsync();
+			// Each further result page is added to the first page's items.
+			while (events.NextPageToken != null)
+			{
+				request.PageToken = events.NextPageToken;
+				var page = await request.ExecuteAsync();
+				events.Items = events.Items.Concat(page.Items).ToList();
+				events.NextPageToken = page.NextPageToken;
+			}
+			return events;
 		}
 
 		public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)

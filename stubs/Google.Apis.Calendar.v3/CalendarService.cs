@@ -120,6 +120,7 @@ namespace Google.Apis.Calendar.v3
                 AddParameter("timeMin", "query", false);
                 AddParameter("timeMax", "query", false);
                 AddParameter("singleEvents", "query", false);
+                AddParameter("pageToken", "query", false);
             }
 
             [RequestParameter("calendarId", RequestParameterType.Path)]
@@ -133,6 +134,10 @@ namespace Google.Apis.Calendar.v3
 
             /// <summary>Recurring events as their single instances.</summary>
             public bool? SingleEvents { get; set; }
+
+            /// <summary>The page to return, as the previous page's NextPageToken gave it.</summary>
+            [RequestParameter("pageToken", RequestParameterType.Query)]
+            public string PageToken { get; set; }
 
             [RequestParameter("timeMin", RequestParameterType.Query)]
             public string TimeMinText => Rfc3339(TimeMin);

@@ -49,6 +49,10 @@ namespace Google.Apis.Calendar.v3.Data
     {
         [JsonProperty("items")]
         public IList<Event> Items { get; set; }
+
+        /// <summary>The token of the next result page; null on the last page.</summary>
+        [JsonProperty("nextPageToken")]
+        public string NextPageToken { get; set; }
     }
 
     public class Event

@@ -145,7 +145,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                     : State.EditedTimeline.DisplayName;
                 // Only existing timelines load calendars here; a new timeline loads them after
                 // sign-in in OnAuthorize.
-                await FetchCalendarList();
+                try
+                {
+                    await FetchCalendarList();
+                }
+                catch (Exception ex)
+                {
+                    Error = ex;
+                }
             }
             // Sign-in is allowed only for a new timeline, because an existing one keeps its
             // original key.
@@ -157,10 +164,12 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             try
             {
                 IsRefreshing = true;
+                // A new attempt starts without the error of an earlier one.
+                _error = null;
                 _cancellationTokenSource = new CancellationTokenSource();
                 ShowCancelButton = true;
-                // The return value is ignored. A null credential clears no error, so
-                // ConnectionSuccessful stays false.
+                // The return value is ignored. A null credential leaves ConnectionSuccessful
+                // false.
                 await AuthenticateInteractively(_cancellationTokenSource.Token);
             }
             catch (OperationCanceledException)
@@ -181,9 +190,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
             try
             {
-                // This runs even after a failed or cancelled sign-in, so a second error from the
-                // fetch can replace the first.
-                await FetchCalendarList();
+                // Only a signed-in key is used: after a failed or cancelled sign-in the fetch
+                // would start another interactive sign-in.
+                if (_credential != null)
+                    await FetchCalendarList();
             }
             catch (Exception ex)
             {
@@ -260,9 +270,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
             gTimeline.DisplayName = string.IsNullOrEmpty(Title) ? Translation.Current["Client_AddGoogleCalendarTimeline_TitlePage"] : Title;
             gTimeline.UpdateInterval = TimeSpan.FromMinutes(1.0);
-            var calendarsToShow = CalendarList.Where(it => it.IsChecked).ToArray();
-            // At least one calendar must be ticked. Otherwise the page reports the error and stays
-            // open.
+            var calendarsToShow = (CalendarList ?? new GoogleCalendarListItem[0]).Where(it => it.IsChecked).ToArray();
+            // At least one calendar must be ticked, and none is when the list could not be
+            // fetched. Otherwise the page reports the error and stays open.
             if (!calendarsToShow.Any())
             {
                 Error = new ArgumentException("Client_TimelineRegistration_WarningGoogleCalendarPluginSession");
