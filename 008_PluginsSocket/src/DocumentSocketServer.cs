@@ -5,7 +5,6 @@ using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Logging;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using WebSocketSharp.Server;
-using System.IO;
 using Timer = System.Timers.Timer;
 using Finkit.ManicTime.Shared;
 
@@ -109,7 +108,7 @@ public class DocumentSocketServer
         if (documentType != "webpage")
             return documentName;
 
-        return Path.GetFileName(documentName);
+        return UrlHelper.ExtractUrl(documentName)?.Host;
     }
 
     public static bool? IsPrivate(string processName, int? processId)
@@ -139,7 +138,9 @@ public class DocumentSocketServer
 
     private void OnTimerElapsed(object sender, System.Timers.ElapsedEventArgs e)
     {
-        StartServer();
+        // Starts the server again only when it has stopped listening.
+        if (!_server.IsListening)
+            StartServer();
     }
 
 }

@@ -31,7 +31,7 @@ public class DocumentPluginTests(HostFixture host)
         Assert.Equal("no document", host.Run("document firefox 4001 - Page"));
         Assert.Equal("no status", host.Run("status firefox 4001"));
 
-        const string page = "document: page.html | https://example.com/docs/page.html | webpage";
+        const string page = "document: example.com | https://example.com/docs/page.html | webpage";
         Assert.Equal(page, await SendBrowserMessage("""{ "ProcessId": 4001, "Url": "https://example.com/docs/page.html", "IsPrivate": true }""",
             "document firefox 4001 - Page", page));
         Assert.Equal("status: Private", host.Run("status firefox 4001"));
