@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Controls;
-using Finkit.ManicTime.Client.Main.Views;
 using Finkit.ManicTime.Plugins.Timelines;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
@@ -79,17 +78,3 @@ namespace ClientPlugins.Timelines.GoogleCalendar
     }
     #endregion
 }
-
-#region Wizard
-
-namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
-{
-    public partial class AddGoogleCalendarTimelineView : ViewControl
-    {
-        public AddGoogleCalendarTimelineView()
-        {
-            InitializeComponent();
-        }
-    }
-}
-#endregion
