@@ -89,7 +89,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 // Display name is subject, then " @ location" when a location is set, then " [a,
                 // b]" when categories exist, for example "Standup @ Room 4 [Team]".
                 activity.DisplayName = exchangeCalendarDayItem.subject + (!string.IsNullOrEmpty(exchangeCalendarDayItem.location.displayName) 
-                    ? " @ " + exchangeCalendarDayItem.location.displayName + "" : "") +
+                    ? " @ " + exchangeCalendarDayItem.location.displayName : "") +
                                        (exchangeCalendarDayItem.categories != null && exchangeCalendarDayItem.categories.Count > 0
                                            ? " [" + string.Join(", ", exchangeCalendarDayItem.categories) + "]"
                                            : "");
@@ -149,7 +149,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 var activity = getNewActivity();
                 activity.SourceId = exchangeCalendarDayItem.ItemId.Id;
                 activity.DisplayName = exchangeCalendarDayItem.Subject
-                                       + (!string.IsNullOrEmpty(exchangeCalendarDayItem.Location) ? " @ " + exchangeCalendarDayItem.Location + "" : "")
+                                       + (!string.IsNullOrEmpty(exchangeCalendarDayItem.Location) ? " @ " + exchangeCalendarDayItem.Location : "")
                                        + (exchangeCalendarDayItem.Categories != null && exchangeCalendarDayItem.Categories.Length > 0
                                            ? " [" + string.Join(", ", exchangeCalendarDayItem.Categories) + "]"
                                            : "");

@@ -101,12 +101,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 
                 var publicClientApplication = PublicClientApplicationBuilder
                     .Create(YourAppSecret.ClientId)
-                    .WithRedirectUri("http://localhost:56789")
+                    .WithRedirectUri(YourAppSecret.RedirectUri)
                     .Build();
 
                 publicClientApplication.UserTokenCache.SetBeforeAccess(BeforeAccessNotification);
                 
-                var authenticationResult = await publicClientApplication
+                var accounts = await publicClientApplication
                     .GetAccountsAsync().ConfigureAwait(false);
                 
                 // Hooked after listing accounts so only the token acquisition can overwrite
@@ -116,7 +116,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 // With no cached account FirstOrDefault gives null, which MSAL answers with
                 // MsalUiRequiredException, handled below.
                 var result = await publicClientApplication
-                    .AcquireTokenSilent(new[] { "Calendars.Read" }, authenticationResult.FirstOrDefault()).ExecuteAsync();
+                    .AcquireTokenSilent(YourAppSecret.Scopes, accounts.FirstOrDefault()).ExecuteAsync();
 
                 _globalCredentials.SetGlobalCredentials(
                     result,

@@ -37,9 +37,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                             // dictionary, not once for the whole set.
                             onLoadComplete(new Timeline[1] { key }.ToDictionary((Timeline a) => a, (Timeline a) => new DayViewLoadResult(_googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)key).TimelineKey, () => _timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Groups.Group>(key), () => _timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Activities.Activity>(key), ((GoogleCalendarTimeline)key).CalendarsToShow, fromLocalTime, toLocalTime), new Finkit.ManicTime.Plugins.Folders.Folder[0], null)), null);
                         }
-                        catch (Exception obj)
+                        catch (Exception ex)
                         {
-                            onLoadComplete(new Timeline[1] { key }.ToDictionary((Timeline a) => a, (Timeline a) => (DayViewLoadResult)null), obj);
+                            onLoadComplete(new Timeline[1] { key }.ToDictionary((Timeline a) => a, (Timeline a) => (DayViewLoadResult)null), ex);
                         }
                     }
                 }

@@ -109,9 +109,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
 		public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
 		{
-			UserCredential credential;
-			
-			credential = await GetCredentialsAsync(timelineKey, CancellationToken.None);
+			var credential = await GetCredentialsAsync(timelineKey, CancellationToken.None);
 			var service = new CalendarService(new BaseClientService.Initializer
 			{
 				HttpClientInitializer = credential,
@@ -135,8 +133,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 				// The timeline key is the user id for the stored token, so each timeline keeps its
 				// own sign-in in the file store and only prompts when no token is stored for that
 				// key.
-				var credential = await GoogleWebAuthorizationBroker.AuthorizeAsync(clientSecrets, new []{ CalendarService.Scope.CalendarReadonly }, timelineKey, cancellationToken, m_Store, null).ConfigureAwait(false);
-				return credential;
+				return await GoogleWebAuthorizationBroker.AuthorizeAsync(clientSecrets, new []{ CalendarService.Scope.CalendarReadonly }, timelineKey, cancellationToken, m_Store, null).ConfigureAwait(false);
 			}
 			catch (ArgumentException)
 			{

@@ -53,13 +53,13 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 {
                     // Each timeline is loaded and reported separately, so onComplete may be called
                     // once per timeline rather than once for the whole batch.
-                    foreach (var result in threadArgument.timelines.Keys)
+                    foreach (var timeline in threadArgument.timelines.Keys)
                     {
                         try
                         {
                             // A timeline of another type throws here and is reported through the
                             // per-timeline catch, without stopping the remaining timelines.
-                            OutlookCalendarTimeline timelineLocal = (OutlookCalendarTimeline)result;
+                            OutlookCalendarTimeline timelineLocal = (OutlookCalendarTimeline)timeline;
 
                             // Get the activities
                             var dayStartShift = this.globalAppSettings.GetSnapshot().GetDayStartShift();
@@ -75,7 +75,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                             (TimeSpan)dayStartShift);
 
                             // Return the activities
-                            threadArgument.onComplete(new[] { result }.ToDictionary(t => t, t => new DayViewLoadResult(
+                            threadArgument.onComplete(new[] { timeline }.ToDictionary(t => t, t => new DayViewLoadResult(
                                 activities,
                                 Array.Empty<Finkit.ManicTime.Plugins.Folders.Folder>(),
                                 null)),
@@ -87,7 +87,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             // On failure the caller gets this timeline with a default result
                             // together with the exception; the other timelines are still
                             // processed.
-                            threadArgument.onComplete(new[] { result }.ToDictionary(t => t, t => default(DayViewLoadResult)), ex);
+                            threadArgument.onComplete(new[] { timeline }.ToDictionary(t => t, t => default(DayViewLoadResult)), ex);
                         }
                     }
 

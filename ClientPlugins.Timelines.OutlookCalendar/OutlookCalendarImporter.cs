@@ -107,26 +107,24 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                 foreach (OutlookCalendar calendar in outlookCalendars)
                 {
-                    dynamic calItems;
+                    dynamic calendarFolder;
                     // A calendar without an id reads the default folder. Otherwise the folder is
                     // looked up by its stored id.
                     if (calendar.OutlookCalendarId == null)
                     {
-                        calItems = getProperty(myNameSpace, "GetDefaultFolder", BindingFlags.InvokeMethod, 9);
+                        calendarFolder = getProperty(myNameSpace, "GetDefaultFolder", BindingFlags.InvokeMethod, 9);
                     }
                     else
                     {
-                        calItems = getProperty(mySession, "GetFolderFromID", BindingFlags.InvokeMethod, calendar.OutlookCalendarId);
+                        calendarFolder = getProperty(mySession, "GetFolderFromID", BindingFlags.InvokeMethod, calendar.OutlookCalendarId);
                     }
 
-                    dynamic calItemsFiltered = getProperty(calItems, "Items", BindingFlags.InvokeMethod, null);
+                    dynamic calendarItems = getProperty(calendarFolder, "Items", BindingFlags.InvokeMethod, null);
 
                     // Subject groups are kept per calendar, so the same subject in two calendars
                     // produces two separate groups.
                     Dictionary<string, Group> groupsDictionary = new Dictionary<string, Group>();
-                    Group outlookCalGroup = null;
-
-                    outlookCalGroup = getNewGroup();
+                    Group outlookCalGroup = getNewGroup();
                     outlookCalGroup.Color = calendar.Color;
                     outlookCalGroup.DisplayName = calendar.Name;
                     outlookCalGroup.DisplayKey = outlookCalGroup.DisplayName;
@@ -138,9 +136,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                     // The sort and the recurrence setting are applied before Restrict, so each
                     // recurring occurrence is returned as its own item.
-                    getProperty(calItemsFiltered, "Sort", BindingFlags.InvokeMethod, "[Start]", false);
-                    getProperty(calItemsFiltered, "IncludeRecurrences", BindingFlags.SetProperty, true);
-                    dynamic restrictedItems = getProperty(calItemsFiltered, "Restrict", BindingFlags.InvokeMethod, listFilter);
+                    getProperty(calendarItems, "Sort", BindingFlags.InvokeMethod, "[Start]", false);
+                    getProperty(calendarItems, "IncludeRecurrences", BindingFlags.SetProperty, true);
+                    dynamic restrictedItems = getProperty(calendarItems, "Restrict", BindingFlags.InvokeMethod, listFilter);
                     dynamic currAppt = getProperty(restrictedItems, "GetFirst", BindingFlags.InvokeMethod, null);
 
                     // Items are walked with GetFirst and GetNext on the restricted collection.
@@ -225,16 +223,14 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     }
 
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(restrictedItems);
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(calItemsFiltered);
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(calItems);
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(calendarItems);
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(calendarFolder);
                 }
 
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(myNameSpace);
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(mySession);
 
-                var results = list.ToArray();
-
-                return results;
+                return list.ToArray();
             }
             finally
             {

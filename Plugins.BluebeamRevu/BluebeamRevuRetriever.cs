@@ -26,23 +26,23 @@ namespace Plugins.BluebeamRevu {
         /// Keys are file names without extension. They are matched against the text taken from the
         /// window title.
         /// </summary>
-        private readonly Dictionary<int, ReadOnlyDictionary<string, CachedDocument>> filesByVisitor = new Dictionary<int, ReadOnlyDictionary<string, CachedDocument>>();
+        private readonly Dictionary<int, ReadOnlyDictionary<string, CachedDocument>> filesByVersion = new Dictionary<int, ReadOnlyDictionary<string, CachedDocument>>();
 
         /// <summary>
         /// Returns null for a null or empty title. The second pattern is tried only when the first
         /// yields nothing.
         /// </summary>
-        private static string GetVisitorId(string windowTitle) {
+        private static string GetDocumentTitle(string windowTitle) {
             if (string.IsNullOrEmpty(windowTitle)) {
                 return null;
             }
 
-            string visitorId = GetVisitorId("userWithParenthesesRegex", ref windowTitle);
-            if (visitorId is null) {
-                visitorId = GetVisitorId("user@emailRegex", ref windowTitle);
+            string documentTitle = GetDocumentTitle("userWithParenthesesRegex", ref windowTitle);
+            if (documentTitle is null) {
+                documentTitle = GetDocumentTitle("user@emailRegex", ref windowTitle);
             }
 
-            return visitorId;
+            return documentTitle;
         }
 
         protected override bool CheckForProcess(ApplicationInfo application) {
@@ -55,7 +55,7 @@ namespace Plugins.BluebeamRevu {
             return processName.IsAnyOfIgnoringCase("Revu.exe", "brconnect.exe");
         }
 
-        private static string GetVisitorId(string regexPattern, ref string windowTitle) {
+        private static string GetDocumentTitle(string regexPattern, ref string windowTitle) {
             Match match;
 
             try {
@@ -76,20 +76,18 @@ namespace Plugins.BluebeamRevu {
             IEnumerable<Group> groups = match.Groups.Cast<Group>().Skip(1);
 
             // Only the first capture group is used, trimmed.
-            string result = groups.Select(g => g.ToString().Trim()).FirstOrDefault();
-
-            return result;
+            return groups.Select(g => g.ToString().Trim()).FirstOrDefault();
         }
 
-        private void UpdateRecentFilesIfNeeded(int visitorId) {
-            FileInfo file = new FileInfo(GetSettingsFile(visitorId));
+        private void UpdateRecentFilesIfNeeded(int version) {
+            FileInfo file = new FileInfo(GetSettingsFile(version));
 
             if (!file.Exists) {
-                if (!filesByVisitor.ContainsKey(visitorId)) {
+                if (!filesByVersion.ContainsKey(version)) {
                     ApplicationLog.WriteError("SettingsParserRevu: File does not exist: " + file.FullName + ".", Array.Empty<object>());
                     // The empty entry makes the missing-file error log only once per version,
                     // until the file appears.
-                    filesByVisitor.Add(visitorId, ReadOnlyDictionary<string, CachedDocument>.Empty);
+                    filesByVersion.Add(version, ReadOnlyDictionary<string, CachedDocument>.Empty);
                 }
 
                 return;
@@ -97,19 +95,19 @@ namespace Plugins.BluebeamRevu {
 
             // The file is parsed again only when its write time differs from the one stored after
             // the last parse.
-            if (filesByVisitor.GetValueOrDefault(visitorId) is not null && file.LastWriteTimeUtc == filesLastWriteTime.GetValueOrDefault(visitorId)) {
+            if (filesByVersion.GetValueOrDefault(version) is not null && file.LastWriteTimeUtc == filesLastWriteTime.GetValueOrDefault(version)) {
                 return;
             }
 
             // Files sharing a name without extension collapse to the one with the latest time. For
             // example, two a.pdf entries dated the 1st and the 3rd keep the 3rd.
-            filesByVisitor[visitorId] = GetRecentFiles(file).
-                                        Select(rf => new { name = Path.GetFileNameWithoutExtension(rf.FileName), rf }).
-                                        GroupBy(d => d.name).
-                                        Select(d => d.OrderByDescending(g => g.rf.LastWriteUtc).First()).
-                                        ToReadOnlyDictionary(g => g.name, g => g.rf);
+            filesByVersion[version] = GetRecentFiles(file).
+                                      Select(rf => new { name = Path.GetFileNameWithoutExtension(rf.FileName), rf }).
+                                      GroupBy(d => d.name).
+                                      Select(d => d.OrderByDescending(g => g.rf.FileOpenTime).First()).
+                                      ToReadOnlyDictionary(g => g.name, g => g.rf);
 
-            filesLastWriteTime[visitorId] = file.LastWriteTimeUtc;
+            filesLastWriteTime[version] = file.LastWriteTimeUtc;
         }
 
         private CachedDocument[] GetRecentFiles(FileInfo file) {
@@ -136,19 +134,19 @@ namespace Plugins.BluebeamRevu {
             }
 
             try {
-                string visitorId = GetVisitorId(application.WindowTitle);
+                string documentTitle = GetDocumentTitle(application.WindowTitle);
 
-                if (visitorId is null) {
+                if (documentTitle is null) {
                     return null;
                 }
 
                 UpdateRecentFilesIfNeeded(application.ProductMajorPart.Value);
 
                 // Trailing plus signs are removed from the title text before lookup.
-                CachedDocument recentFile = filesByVisitor.GetValueOrDefault(application.ProductMajorPart.Value)?.GetValueOrDefault(visitorId.TrimEnd('+'));
+                CachedDocument recentFile = filesByVersion.GetValueOrDefault(application.ProductMajorPart.Value)?.GetValueOrDefault(documentTitle.TrimEnd('+'));
 
                 if (recentFile is null) {
-                    ApplicationLog.WriteInfo("Document title: " + visitorId + ".", Array.Empty<object>());
+                    ApplicationLog.WriteInfo("Document title: " + documentTitle + ".", Array.Empty<object>());
                     return null;
                 }
 
@@ -172,9 +170,7 @@ namespace Plugins.BluebeamRevu {
             string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 
             // For version 20 this gives ApplicationData\Bluebeam/Revu/20\Settings.ini.
-            string filePath = Path.Combine(Path.Combine(appData, "Bluebeam/Revu/" + version), "Settings.ini");
-
-            return filePath;
+            return Path.Combine(Path.Combine(appData, "Bluebeam/Revu/" + version), "Settings.ini");
         }
     }
 }

@@ -6,33 +6,32 @@ using System;
 internal class CachedDocument {
 	private readonly string folder;
 	private readonly string fileName;
-	private readonly DateTime lastWriteUtc;
-	private readonly int number;
-	private readonly string category;
-	private readonly string description;
+	private readonly DateTime fileOpenTime;
+	private readonly int pageIndex;
+	private readonly string extendedProperties;
+	private readonly string path;
 
 	public string Folder => folder;
 
 	public string FileName => fileName;
 
-	public DateTime LastWriteUtc => lastWriteUtc;
+	public DateTime FileOpenTime => fileOpenTime;
 
-	public int Number => number;
+	public int PageIndex => pageIndex;
 
-	public string Category => category;
+	public string ExtendedProperties => extendedProperties;
 
-	public string Description => description;
+	public string Path => path;
 
 	/// <summary>
-	/// The reader passes the page index as number, extended properties as category and the trimmed
-	/// path as description.
+	/// The reader passes the trimmed path as path.
 	/// </summary>
-	public CachedDocument(string folder, string fileName, DateTime lastWriteUtc, int number, string category, string description) {
+	public CachedDocument(string folder, string fileName, DateTime fileOpenTime, int pageIndex, string extendedProperties, string path) {
 		this.folder = folder;
 		this.fileName = fileName;
-		this.lastWriteUtc = lastWriteUtc;
-		this.number = number;
-		this.category = category;
-		this.description = description;
+		this.fileOpenTime = fileOpenTime;
+		this.pageIndex = pageIndex;
+		this.extendedProperties = extendedProperties;
+		this.path = path;
 	}
 }

@@ -317,12 +317,12 @@ namespace Plugins.CustomTitle
                 // Lines are split only on the platform newline. Blank lines are dropped, and the
                 // line ending is not trimmed otherwise.
                 var lines = content.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
-                var customRules = lines
+                return lines
                     .Where(x => !x.StartsWith("#") && x.IndexOfAny(new[] { '\t' }) > 0)
                     .Select(x =>
                     {
                         var line = x.Split('\t');
-                        var rule = new Rule
+                        return new Rule
                         {
                             ProcessName = line[0].Trim(),
                             TitleRegex = line[1].Trim(),
@@ -330,12 +330,8 @@ namespace Plugins.CustomTitle
                             TitleReplacement = GetRuleArgument(line, 3),
                             DocumentReplacement = GetRuleArgument(line, 4),
                         };
-
-                        return rule;
                     })
                     .ToArray();
-
-                return customRules;
             }
             catch (Exception e)
             {

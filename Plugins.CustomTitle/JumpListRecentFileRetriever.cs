@@ -102,7 +102,7 @@ namespace Plugins.CustomTitle
         /// </summary>
         private (string RecentFilesItem, string CustomDestination, DateTimeOffset? ModTime) ReadRecentFileEntryIntern(string titleContains, params AutomaticDestinationWithTimestamp[] destinations)
         {
-            var x = destinations
+            var newestEntry = destinations
                 .SelectMany(x => x.AutomaticDestination.DestListEntries.Select(y => new
                 {
                     ClickedItem = y,
@@ -133,10 +133,7 @@ namespace Plugins.CustomTitle
                 .ToArray()
                 .FirstOrDefault(x => IsPathMatch(x!.RecentFileName, titleContains));
 
-            var recentFileEntry = x?.AppId;
-            var customDestination = x?.RecentFilePath;
-            DateTimeOffset? modTime = x?.RecentFileTimestamp;
-            return (recentFileEntry, customDestination, modTime);
+            return (newestEntry?.AppId, newestEntry?.RecentFilePath, newestEntry?.RecentFileTimestamp);
         }
 
         private void ReadFiles(AutomaticDestinationWithTimestamp? jumpListMatchingProcessWindowHandle = null)
@@ -268,8 +265,8 @@ namespace Plugins.CustomTitle
             /// </summary>
             public static RecentFileRecord Create(string filePath, DateTime lastModifyTimestamp)
             {
-                var exclude = Path.GetFileNameWithoutExtension(filePath);
-                return new RecentFileRecord(filePath, exclude, lastModifyTimestamp);
+                var appId = Path.GetFileNameWithoutExtension(filePath);
+                return new RecentFileRecord(filePath, appId, lastModifyTimestamp);
             }
         }
     }

@@ -16,12 +16,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
         /// </summary>
         public static IEnumerable<CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
         {
-            Uri pairName = new Uri(AppSettings.Default.EwsAddress);
+            Uri serviceAddress = new Uri(AppSettings.Default.EwsAddress);
             BasicHttpBinding serviceBinding = new BasicHttpBinding();
             serviceBinding.Security.Mode = BasicHttpSecurityMode.Transport;
             serviceBinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
-            EndpointAddress pairAdress = new EndpointAddress(pairName);
-            ExchangeServicePortTypeClient service = new ExchangeServicePortTypeClient(serviceBinding, pairAdress);
+            EndpointAddress endpointAddress = new EndpointAddress(serviceAddress);
+            ExchangeServicePortTypeClient service = new ExchangeServicePortTypeClient(serviceBinding, endpointAddress);
             service.ClientCredentials.UserName.UserName = username;
             service.ClientCredentials.UserName.Password = password;
             CalendarViewType calendarView = new CalendarViewType();

@@ -150,10 +150,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             if (base.State.EditedTimeline != null)
             {
                 this.Title = string.IsNullOrEmpty(base.State.EditedTimeline.DisplayName) ? Translation.Current["MicrosoftEws"] : base.State.EditedTimeline.DisplayName;
-                TimeSpan updateInterval = base.State.EditedTimeline.UpdateInterval;
-                double updateIntervalTotalSeconds = updateInterval.TotalSeconds;
                 // The interval is shown in whole seconds, e.g. a 10-minute TimeSpan becomes "600".
-                this.UpdateInterval = updateIntervalTotalSeconds.ToString();
+                this.UpdateInterval = base.State.EditedTimeline.UpdateInterval.TotalSeconds.ToString();
                 // Assumes the edited timeline is always an ExchangeCalendarTimeline; any other
                 // type throws InvalidCastException here.
                 ExchangeCalendarTimeline exchangeCalendarTimeline = (ExchangeCalendarTimeline)base.State.EditedTimeline;
@@ -267,7 +265,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         {
             // Blank or non-integer input falls back to 600 seconds (10 minutes) instead of failing
             // validation, so the wizard always has a parsable interval.
-            if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out int updateIntervalInt))
+            if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out _))
             {
                 UpdateInterval = "600";
             }
